@@ -186,7 +186,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
                     return;
                 }
 
-                IPEndPoint sndIpEp = new IPEndPoint(IPAddress.Broadcast, SENDPORT);
+                string address = Environment.GetEnvironmentVariable("NETSCAN_ADDRESS");
+                IPEndPoint sndIpEp = new IPEndPoint(String.IsNullOrEmpty(address) ? IPAddress.Broadcast : IPAddress.Parse(address), SENDPORT);
                 using (Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
                     s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
