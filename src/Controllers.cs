@@ -202,7 +202,10 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
             // that answered within time milliseconds.
             System.Threading.Thread.Sleep(time);
 
-            return tmp.Controllers;
+            // Disposed, so that its receive socket does not take the replies of later scans
+            IList<ControllerInfo> controllers = tmp.Controllers;
+            ((IDisposable)tmp).Dispose();
+            return controllers;
         }
     }
 }

@@ -50,6 +50,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
         private bool _listen;
         private Thread _thread;
         private List<ControllerInfo> _lstControllers;
+        private List<Socket> _sockets;
 
         internal struct AyncReceive
         {
@@ -98,6 +99,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
             _listen = true;
 
             _lstControllers = new List<ControllerInfo>();
+            _sockets = new List<Socket>();
 
             try
             {
@@ -128,6 +130,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
                             s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
                             IPEndPoint recIpEp = new IPEndPoint(address, RECEIVEPORT);
                             s.Bind(recIpEp);
+                            _sockets.Add(s);
 
                             AyncReceive ar = new AyncReceive();
                             ar.Socket = s;
@@ -377,10 +380,15 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
         /// </summary>
         void IDisposable.Dispose()
         {
-            // Receive sockets are not closed; pending receives end at their next callback.
+            // Receive sockets are closed, else they keep taking the replies that a later scanner
+            // waits for; pending receives end at their callback.
             _listen = false;
             try
             {
+                foreach (Socket s in _sockets)
+                {
+                    s.Close();
+                }
                 _thread.Abort();
             }
             catch (Exception exc)
