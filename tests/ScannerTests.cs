@@ -70,6 +70,26 @@ namespace Transport.RC.Tests
         }
 
         [Fact]
+        public void ScannerDropsAControllerThatFellSilent()
+        {
+            using (ControllerStandIn.ControllerStandIn standIn = new ControllerStandIn.ControllerStandIn(1))
+            {
+                List<ControllerInfo> dropped = new List<ControllerInfo>();
+                Scanner scanner = new Scanner();
+                scanner.DroppedController += info => dropped.Add(info);
+                Assert.True(WaitFor(() => scanner.Controllers.Count == 1, 5000));
+
+                standIn.Hung = true;
+                Thread.Sleep(8500);
+                // The scanner looks for silent controllers when any Netscan message comes in
+                SendToScanner("Netscan;0d;2;");
+                Assert.True(WaitFor(() => dropped.Count == 1, 2000));
+                Assert.Empty(scanner.Controllers);
+                ((IDisposable)scanner).Dispose();
+            }
+        }
+
+        [Fact]
         public void ControllersScanReturnsTheController()
         {
             using (ControllerStandIn.ControllerStandIn standIn = new ControllerStandIn.ControllerStandIn(1))
