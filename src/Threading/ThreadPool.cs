@@ -16,7 +16,7 @@ namespace DRAVEVIO.Robotics.Paint.Threading
             public T Item;
         }
 
-        private readonly LinkedList<Job> _jobs = new LinkedList<Job>();
+        private readonly Queue<Job> _jobs = new Queue<Job>();
 
         /// <summary>
         /// Initializes a new instance of the <see cref="ThreadPool{T}"/> class.
@@ -40,7 +40,7 @@ namespace DRAVEVIO.Robotics.Paint.Threading
         {
             lock (_jobs)
             {
-                _jobs.AddLast(new Job { Callback = callback, Item = item });
+                _jobs.Enqueue(new Job { Callback = callback, Item = item });
                 Monitor.Pulse(_jobs);
             }
         }
@@ -76,8 +76,7 @@ namespace DRAVEVIO.Robotics.Paint.Threading
                     {
                         Monitor.Wait(_jobs);
                     }
-                    job = _jobs.First.Value;
-                    _jobs.RemoveFirst();
+                    job = _jobs.Dequeue();
                 }
                 job.Callback(job.Item);
             }
