@@ -82,10 +82,13 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
         {
             get
             {
-                // Sorting changes the shared list, which the receive callbacks also change from
-                // other threads.
-                _lstControllers.Sort();
-                return _lstControllers.AsReadOnly();
+                // The receive callbacks change the list from other threads, so a sorted copy is
+                // handed out.
+                lock (_lstControllers)
+                {
+                    _lstControllers.Sort();
+                    return new List<ControllerInfo>(_lstControllers).AsReadOnly();
+                }
             }
         }
 
@@ -256,67 +259,70 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
                 
                 ControllerInfo ci = new ControllerInfo(str, s);
                 
-                // Replies that parse with a GUID are controller announcements; others may be
-                // control messages.
-                if (!String.IsNullOrEmpty(ci.GUID))
+                lock (_lstControllers)
                 {
-                    // Contains and IndexOf rely on ControllerInfo equality, so a known controller
-                    // only has its LastSeen refreshed.
-                    if (!_lstControllers.Contains(ci))
+                    // Replies that parse with a GUID are controller announcements; others may be
+                    // control messages.
+                    if (!String.IsNullOrEmpty(ci.GUID))
                     {
-                        _lstControllers.Add(ci);
-                        if (NewController != null)
+                        // Contains and IndexOf rely on ControllerInfo equality, so a known controller
+                        // only has its LastSeen refreshed.
+                        if (!_lstControllers.Contains(ci))
                         {
-                            NewController(ci);
+                            _lstControllers.Add(ci);
+                            if (NewController != null)
+                            {
+                                NewController(ci);
+                            }
+                        }
+                        else
+                        {
+                            int index = _lstControllers.IndexOf(ci);
+                            if (index != -1)
+                            {
+                                _lstControllers[index].LastSeen = Environment.TickCount;
+                            }
                         }
                     }
                     else
                     {
-                        int index = _lstControllers.IndexOf(ci);
-                        if (index != -1)
+                        // Length is hex digits; Type is decimal and selects the message kind.
+                        Match m = Regex.Match(s, "Netscan;(?<Length>[\\dabcfed]*); ?(?<Type>[\\d]*)");
+                        if (m.Success)
                         {
-                            _lstControllers[index].LastSeen = Environment.TickCount;
+                            // An empty Type group makes Int32.Parse throw; the catch below logs it and
+                            // receiving still continues.
+                            int messageType = Int32.Parse(m.Groups["Type"].Value);
+
+                            switch (messageType)
+                            {
+                                // Types 3 and 4 remove every entry for the sending host and raise
+                                // DroppedController for each.
+                                case 3:
+                                case 4:
+                                    for (int i = _lstControllers.Count - 1; i >= 0; --i)
+                                    {
+                                        ControllerInfo controllerInfo = _lstControllers[i];
+                                        if (controllerInfo.Host.Equals(ci.Host))
+                                        {
+                                            _lstControllers.RemoveAt(i);
+                                            FireDroppedController(controllerInfo, s);
+                                        }
+                                    }
+                                    break;
+                            }                        
                         }
                     }
-                }
-                else
-                {
-                    // Length is hex digits; Type is decimal and selects the message kind.
-                    Match m = Regex.Match(s, "Netscan;(?<Length>[\\dabcfed]*); ?(?<Type>[\\d]*)");
-                    if (m.Success)
-                    {
-                        // An empty Type group makes Int32.Parse throw; the catch below logs it and
-                        // receiving still continues.
-                        int messageType = Int32.Parse(m.Groups["Type"].Value);
 
-                        switch (messageType)
+                    // Times out anyway...
+                    for (int i = _lstControllers.Count - 1; i >= 0; --i)
+                    {
+                        ControllerInfo controllerInfo = _lstControllers[i];
+                        if (controllerInfo.LastSeen + NETSCAN_TIMEOUT < Environment.TickCount)
                         {
-                            // Types 3 and 4 remove every entry for the sending host and raise
-                            // DroppedController for each.
-                            case 3:
-                            case 4:
-                                for (int i = _lstControllers.Count - 1; i >= 0; --i)
-                                {
-                                    ControllerInfo controllerInfo = _lstControllers[i];
-                                    if (controllerInfo.Host.Equals(ci.Host))
-                                    {
-                                        _lstControllers.RemoveAt(i);
-                                        FireDroppedController(controllerInfo, s);
-                                    }
-                                }
-                                break;
-                        }                        
-                    }
-                }
-
-                // Times out anyway...
-                for (int i = _lstControllers.Count - 1; i >= 0; --i)
-                {
-                    ControllerInfo controllerInfo = _lstControllers[i];
-                    if (controllerInfo.LastSeen + NETSCAN_TIMEOUT < Environment.TickCount)
-                    {
-                        _lstControllers.RemoveAt(i);
-                        FireDroppedController(controllerInfo, String.Format("Netscan timeout : {0} < {1}", controllerInfo.LastSeen + NETSCAN_TIMEOUT, Environment.TickCount));
+                            _lstControllers.RemoveAt(i);
+                            FireDroppedController(controllerInfo, String.Format("Netscan timeout : {0} < {1}", controllerInfo.LastSeen + NETSCAN_TIMEOUT, Environment.TickCount));
+                        }
                     }
                 }
             }

@@ -15,7 +15,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
 {
     internal partial class Transport : ITransport
     {
-        private static bool _ayaRecived = false;
+        private bool _ayaRecived = false;
         private static object _lockObject = new Object();
         private object _ayaEventLock = new object();
         private const int _MaxEventsQueuedOnUnfilteredQueue = 25;
@@ -370,6 +370,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
         /// </summary>
         private void StartAya()
         {
+            // Only the newest AYA thread goes on; one still sleeping from an earlier connection ends
+            int ayaThread = ++_ayaThread;
             ThreadPool.QueueUserWorkItem(
                 obj =>
                 {
@@ -378,6 +380,8 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
                     while (!IsAyaCanceled)
                     {
                         System.Threading.Thread.Sleep(_ControllerAYATimeoutLocal);
+                        if (ayaThread != _ayaThread)
+                            break;
                         lock (_lockObject)
                         {
                             if (!_ayaRecived)
@@ -416,9 +420,15 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
                 // End the connection with this remote object...
                 if (_socket == null)
                     return;
-                _socket.Shutdown(SocketShutdown.Both);
-                _socket.Close();
-                _socket = null;
+                try
+                {
+                    _socket.Shutdown(SocketShutdown.Both);
+                }
+                finally
+                {
+                    _socket.Close();
+                    _socket = null;
+                }
             }
             catch (Exception e)
             {
@@ -585,8 +595,12 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
         /// <exception cref="TransportException"/>
         private UInt16 SendRLMMsg(Byte[] message, RLMType type)
         {
-            _transaction += 0x01;
-            UInt16 transaction = _transaction;
+            UInt16 transaction;
+            lock (_data)
+            {
+                _transaction += 0x01;
+                transaction = _transaction;
+            }
             Int64 msgLen = _RLMHdrSize + message.Length + 1;
             Byte[] data = new Byte[msgLen];
             Int64 i = 0;
@@ -1236,7 +1250,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
         }
 
         #region --- Private members --------------------------------------------
-        private int _ayaMiss;
+        private int _ayaMiss, _ayaThread;
         private int m_Port;
         private byte[] _buffer;
         private Socket _socket;

@@ -90,6 +90,27 @@ namespace Transport.RC.Tests
         }
 
         [Fact]
+        public void ControllersCanBeReadWhileRepliesArrive()
+        {
+            Scanner scanner = new Scanner();
+            Thread controllers = new Thread(() =>
+            {
+                for (int i = 0; i < 500; i++)
+                {
+                    SendToScanner("Netscan;41;1;4;" + Guid.NewGuid() + ";1;N;3;S;17;0;");
+                }
+            });
+            controllers.Start();
+            while (controllers.IsAlive)
+            {
+                foreach (ControllerInfo info in scanner.Controllers)
+                {
+                }
+            }
+            ((IDisposable)scanner).Dispose();
+        }
+
+        [Fact]
         public void ControllersScanReturnsTheController()
         {
             using (ControllerStandIn.ControllerStandIn standIn = new ControllerStandIn.ControllerStandIn(1))

@@ -169,5 +169,28 @@ namespace Transport.RC.Tests
             Assert.True(ScannerTests.WaitFor(() => { lock (values) { return values.Contains("again"); } }, 3000));
             _rcp.Unsubscribe(subscription);
         }
+
+        [Fact]
+        public void OnlyTheConnectionThatMissesThreeAyaChecksIsLost()
+        {
+            using (ControllerStandIn.ControllerStandIn other = new ControllerStandIn.ControllerStandIn(1, "127.0.0.3"))
+            {
+                // Connecting again while the first connection's AYA check still sleeps
+                _rcp.Connect();
+                _standIn.Dispose();
+                Assert.True(ScannerTests.WaitFor(() => !_rcp.Connected, 2000));
+                _standIn = new ControllerStandIn.ControllerStandIn(1);
+                Assert.True(_rcp.Connect());
+                _standIn.Hung = true;
+                ITransport otherRcp = Controllers.GetController("127.0.0.3").RCP;
+                Assert.True(otherRcp.Connect());
+
+                // The AYA check runs every 30 s, so the third miss comes after 90 s
+                System.Threading.Thread.Sleep(80000);
+                Assert.True(_rcp.Connected);
+                Assert.True(ScannerTests.WaitFor(() => !_rcp.Connected, 20000));
+                Assert.True(otherRcp.Connected);
+            }
+        }
     }
 }

@@ -1,5 +1,5 @@
 // A stand-in for the robot controller device, which these machines lack. It answers Netscan and the
-// command protocol on 127.0.0.1 only, from a table of values that it keeps in memory.
+// command protocol on a loopback address only (127.0.0.1 unless given), from a table of values that it keeps in memory.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -38,17 +38,18 @@ namespace ControllerStandIn
         private uint _sequence;
 
         /// <summary>
-        /// Starts answering on 127.0.0.1.
+        /// Starts answering on a loopback address.
         /// </summary>
         /// <param name="maxClients">How many clients it serves at once</param>
-        public ControllerStandIn(int maxClients)
+        /// <param name="address">The loopback address it answers on</param>
+        public ControllerStandIn(int maxClients, string address = "127.0.0.1")
         {
             _maxClients = maxClients;
             Guid = System.Guid.NewGuid().ToString();
             _netscan = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             _netscan.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
-            _netscan.Bind(new IPEndPoint(IPAddress.Loopback, NetscanPort));
-            _listener = new TcpListener(IPAddress.Loopback, CommandPort);
+            _netscan.Bind(new IPEndPoint(IPAddress.Parse(address), NetscanPort));
+            _listener = new TcpListener(IPAddress.Parse(address), CommandPort);
             _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
             _listener.Start();
             Start(Netscan);
