@@ -1,5 +1,6 @@
 // A stand-in for the robot controller device, which these machines lack. It answers Netscan and the
-// command protocol on a loopback address only (127.0.0.1 unless given), from a table of values that it keeps in memory.
+// command protocol on a loopback address only (127.0.0.1 unless given), from a table of values that
+// it keeps in memory.
 using System;
 using System.Collections.Generic;
 using System.Net;
