@@ -209,7 +209,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
                         // 13 is written as two hex digits, giving the request "Netscan;0d;5;".
                         request.Append(String.Format("{0:x2}", 13));
                         request.Append(";");
-                        request.Append(5);
+                        request.Append((int)NetscanMessageType.WhoIsThere);
                         request.Append(";");
                         s.Send(Encoding.GetEncoding(1252).GetBytes(request.ToString()));
                     }
@@ -296,10 +296,10 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
 
                             switch (messageType)
                             {
-                                // Types 3 and 4 remove every entry for the sending host and raise
-                                // DroppedController for each.
-                                case 3:
-                                case 4:
+                                // A terminate message removes every entry for the sending host and
+                                // raises DroppedController for each.
+                                case (int)NetscanMessageType.TerminateWarmstart:
+                                case (int)NetscanMessageType.TerminatePowerDown:
                                     for (int i = _lstControllers.Count - 1; i >= 0; --i)
                                     {
                                         ControllerInfo controllerInfo = _lstControllers[i];
