@@ -517,7 +517,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
                             break;
                         }
                         // Retrieve the length of the response message
-                        UInt32 length = (UInt32)_memoryBuilder[indexOfSignature + _offsetRLMLength] << 0x18 | (UInt32)_memoryBuilder[indexOfSignature + _offsetRLMLength + 1] << 0x10 | (UInt32)(_memoryBuilder[indexOfSignature + _offsetRLMLength + 2] << 8) | (Byte)_memoryBuilder[indexOfSignature + _offsetRLMLength + 3];
+                        UInt32 length = (UInt32)_memoryBuilder[indexOfSignature + _offsetRLMLength] << 0x18 | (UInt32)_memoryBuilder[indexOfSignature + _offsetRLMLength + 1] << 0x10 | (UInt32)(_memoryBuilder[indexOfSignature + _offsetRLMLength + 2] << 8) | _memoryBuilder[indexOfSignature + _offsetRLMLength + 3];
 
                         // A message always holds at least the RLM header
                         if (length < _RLMHdrSize)
@@ -612,7 +612,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
             data[i++] = (Byte)((msgLen >> 0x10) & 0xff);
             data[i++] = (Byte)((msgLen >> 0x8) & 0xff);
             data[i++] = (Byte)(msgLen & 0xff);
-            data[i++] = (Byte)(((uint)transaction >> 0x8) & 0xff);
+            data[i++] = (Byte)((transaction >> 0x8) & 0xff);
             data[i++] = (Byte)(transaction & 0xff);
             data[i++] = (Byte)type;
             data[i++] = 0x00;
@@ -669,7 +669,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
             data[i++] = _RAMHdrSize;
             data[i++] = 0x00;
             data[i++] = (Byte)causeOfTransmission;
-            data[i++] = (Byte)radCount;
+            data[i++] = radCount;
             data[i++] = (Byte)((control1 >> 0x18) & 0xff);
             data[i++] = (Byte)((control1 >> 0x10) & 0xff);
             data[i++] = (Byte)((control1 >> 0x8) & 0xff);
@@ -827,8 +827,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
                             }
                             if (rd != null && rd.Data.Length > 4)
                             {
-                                UInt32 eventGUID = (UInt32)(((UInt32)rd.Data[0]) << 24) + (UInt32)(((UInt32)rd.Data[1]) << 16) + (UInt32)(((UInt32)rd.Data[2]) << 8) + rd.Data[3];
-                                RobEventSubscription containingSubscriptionHandler = null;
+                                UInt32 eventGUID = ((UInt32)rd.Data[0] << 24) + ((UInt32)rd.Data[1] << 16) + ((UInt32)rd.Data[2] << 8) + rd.Data[3];
                                 List<RobEventSubscription> containingSubscriptionHandlerCopy = null;
                                 lock (_robEventSubscriptions)
                                 {
@@ -842,13 +841,7 @@ namespace DRAVEVIO.Robotics.Paint.Controller.IRC5.Transport.RC
                                         {
                                             if (re.GUID == eventGUID)
                                             {
-                                                containingSubscriptionHandler = re;
-
-                                                if (containingSubscriptionHandler != null)
-                                                {
-                                                    containingSubscriptionHandlerCopy.Add(re);
-                                                }
-
+                                                containingSubscriptionHandlerCopy.Add(re);
                                             }
                                         }
                                     }
